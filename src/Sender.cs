@@ -53,7 +53,6 @@ namespace EmergencyNotification
 			if (fileData != null)
 			{
 				StartImageSenderTask(fileData);
-				guid_ = Guid.NewGuid();
 			}
 			else
 			{
@@ -233,6 +232,7 @@ namespace EmergencyNotification
 				try
 				{
 					serverSocket.Start();
+					guid_ = Guid.NewGuid();
 
 					while (true)
 					{

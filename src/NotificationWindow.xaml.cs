@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace EmergencyNotification
+{
+	public partial class NotificationWindow : Window
+	{
+		public NotificationWindow()
+		{
+			InitializeComponent();
+		}
+	}
+}
