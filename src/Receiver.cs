@@ -168,7 +168,10 @@ namespace EmergencyNotification
 					}
 					else
 					{
-						ReceiveImage(remoteEP.Address, port, guid);
+						if (ReceiveImage(remoteEP.Address, port, guid) != 0)
+						{
+							return;
+						}
 					}
 
 					guid_ = guid;
@@ -179,7 +182,7 @@ namespace EmergencyNotification
 				Trace.WriteLine(e);
 			}
 		}
-		private void ReceiveImage(IPAddress address, int port, Guid guid)
+		private int ReceiveImage(IPAddress address, int port, Guid guid)
 		{
 			try
 			{
@@ -217,6 +220,7 @@ namespace EmergencyNotification
 				if (fileSize == readSize)
 				{
 					Show(buffer);
+					return 0;
 				}
 
 			}
@@ -224,6 +228,8 @@ namespace EmergencyNotification
 			{
 				Trace.WriteLine(e);
 			}
+
+			return -1;
 		}
 
 		private bool CheckPort(int port)

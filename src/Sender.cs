@@ -52,6 +52,7 @@ namespace EmergencyNotification
 		{
 			if (fileData != null)
 			{
+				StopImageSenderTask();
 				StartImageSenderTask(fileData);
 			}
 			else
@@ -119,17 +120,27 @@ namespace EmergencyNotification
 								if (ip.Address.AddressFamily == AddressFamily.InterNetwork)
 								{
 									UdpClient socket = new UdpClient(new IPEndPoint(ip.Address, 0));
-									socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-									socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
+									try
+									{
+										socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
+										socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontRoute, 1);
 
-									IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, port);
-									socket.EnableBroadcast = true;
+										IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, port);
+										socket.EnableBroadcast = true;
 
-									string str = this.guid_.ToString();
-                                    byte[] data = Encoding.ASCII.GetBytes(str);
+										string str = this.guid_.ToString();
+										byte[] data = Encoding.ASCII.GetBytes(str);
 
-                                    socket.Send(data, data.Length, ep);
-									socket.Close();  
+										socket.Send(data, data.Length, ep);
+									}
+									catch (SocketException e)
+									{
+										Trace.WriteLine(e);
+									}
+									finally
+									{
+										socket.Close();
+									}
 								}
 							}
 						}
@@ -250,9 +261,10 @@ namespace EmergencyNotification
 								byte[] buf = new byte[36];
 								int read = 0;
 								int total = 0;
+								var watch = Stopwatch.StartNew();
 								do
 								{
-									if (stream.DataAvailable)
+									if (stream.DataAvailable || client.Client.Poll(0, SelectMode.SelectRead))
 									{
 										read = stream.Read(buf, total, 36 - total);
 
@@ -278,6 +290,10 @@ namespace EmergencyNotification
 												break;
 											}
 										}
+									}
+									else if (watch.ElapsedMilliseconds > stream.ReadTimeout)
+									{
+										break;
 									}
 									else
 									{

@@ -12,8 +12,10 @@ namespace EmergencyNotification
 	{
 		private static Guid WaitForBroadcast(UdpClient udp, Func<Guid, bool> wanted, out IPEndPoint from)
 		{
+			var deadline = DateTime.Now.AddSeconds(5);
 			while (true)
 			{
+				Assert.True(DateTime.Now < deadline, "no such broadcast in 5 s");
 				from = null;
 				var guid = new Guid(Encoding.ASCII.GetString(udp.Receive(ref from)));
 				if (wanted(guid))
@@ -28,7 +30,7 @@ namespace EmergencyNotification
 		{
 			using (var client = new TcpClient())
 			{
-				client.ReceiveTimeout = 5000;
+				client.ReceiveTimeout = 45000;
 				client.Connect(new IPEndPoint(address, port));
 				var stream = client.GetStream();
 				var request = Encoding.ASCII.GetBytes(guid.ToString() + "\n");
@@ -60,6 +62,23 @@ namespace EmergencyNotification
 				Assert.Equal(0, sender.SetImageData(image));
 				var guid = WaitForBroadcast(udp, g => g != Guid.Empty, out from);
 				Assert.Equal(image, Fetch(from.Address, port, guid));
+
+				// A client that stalls part way is dropped after the stream's 30 s timeout, and one that closes at once.
+				using (var stalled = new TcpClient())
+				using (var closed = new TcpClient())
+				{
+					stalled.Connect(from.Address, port);
+					stalled.GetStream().Write(new byte[10], 0, 10);
+					closed.Connect(from.Address, port);
+					closed.Close();
+					Assert.Equal(image, Fetch(from.Address, port, guid));
+				}
+
+				// A new image replaces the one served, without a clear between them.
+				var second = Encoding.ASCII.GetBytes("a second image");
+				sender.SetImageData(second);
+				guid = WaitForBroadcast(udp, g => g != Guid.Empty && g != guid, out from);
+				Assert.Equal(second, Fetch(from.Address, port, guid));
 
 				sender.SetImageData(null);
 				WaitForBroadcast(udp, g => g == Guid.Empty, out from);
