@@ -278,14 +278,14 @@ namespace EmergencyNotification
 
 				try
 				{
-					bool requiereCheckCancel = true;
+					bool requireCheckCancel = true;
 				
 					var EP = new IPEndPoint(IPAddress.Any, port);
 
 					client.ExclusiveAddressUse = false;
 					client.Client.Bind(EP);
 
-					while(requiereCheckCancel)
+					while(requireCheckCancel)
 					{
 						IPEndPoint remoteEP = null;
 

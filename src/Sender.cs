@@ -98,9 +98,9 @@ namespace EmergencyNotification
 			{
 				try
 				{
-					bool requiereCheckCancel = true;
+					bool requireCheckCancel = true;
 
-					while (requiereCheckCancel)
+					while (requireCheckCancel)
 					{
 						foreach (NetworkInterface network in NetworkInterface.GetAllNetworkInterfaces())
 						{
@@ -257,7 +257,7 @@ namespace EmergencyNotification
 								stream.ReadTimeout = 30000;
 								stream.WriteTimeout = 30000;
 
-								bool requiereCheckCancel = true;
+								bool requireCheckCancel = true;
 								byte[] buf = new byte[36];
 								int read = 0;
 								int total = 0;
@@ -304,7 +304,7 @@ namespace EmergencyNotification
 									{
 										ct.ThrowIfCancellationRequested();
 									}
-								} while (requiereCheckCancel);
+								} while (requireCheckCancel);
 
 								if (read != 0 && total == 36)
 								{
