@@ -76,17 +76,14 @@ namespace EmergencyNotification
 
 			listWindow_.Clear();
 		}
-		private static void ShowImageWindow(object o)
+		private static void ShowImageWindow(byte[] data)
 		{
 			CloseAllWindow();
 
 			var MonitorsList = MonitorUtil.GetMonitors();
-			byte[] data = (byte[])o;
 
-			foreach (var m in MonitorsList)
+			foreach (var monitor in MonitorsList)
 			{
-				var monitor = m;
-
 				NotificationWindow window = new NotificationWindow();
 				window.Top = monitor.monitorRect.top;
 				window.Left = monitor.monitorRect.left;
