@@ -20,7 +20,7 @@ namespace EmergencyNotification
 		{
 			MONITORINFO mi = new MONITORINFO();
 			mi.size = (uint)Marshal.SizeOf(mi);
-			bool success = GetMonitorInfo(hMonitor, ref mi);
+			GetMonitorInfo(hMonitor, ref mi);
 			_monitorInfos.Add(mi);   
 			return true;
 		}
